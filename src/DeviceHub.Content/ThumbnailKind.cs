@@ -1,0 +1,10 @@
+namespace DeviceHub.Cloud
+{
+	public enum ThumbnailKind
+	{
+		Zero,
+		One,
+		Two,
+		Three
+	}
+}
