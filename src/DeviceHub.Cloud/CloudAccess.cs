@@ -5,7 +5,6 @@ using System.Threading;
 using DeviceHub.Common;
 using DeviceHub.Common.Diagnostics;
 using DeviceHub.Content;
-using HttpServer;
 
 namespace DeviceHub.Cloud
 {

@@ -1,5 +1,4 @@
 using DeviceHub.Content;
-using DeviceHub.DeviceServer;
 
 namespace DeviceHub.Cloud
 {

@@ -1,0 +1,10 @@
+namespace DeviceHub.Content
+{
+    public enum ContentCategory
+    {
+        Music,
+        Video,
+        Photo,
+        Document
+    }
+}

@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace DeviceHub.Content
+{
+    public class ContentProperties : Dictionary<string, string>
+    {
+    }
+}

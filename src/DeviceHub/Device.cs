@@ -1,0 +1,7 @@
+namespace DeviceHub
+{
+    public class Device
+    {
+        public DeviceInfo Info { get; set; }
+    }
+}

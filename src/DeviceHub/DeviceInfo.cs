@@ -1,0 +1,7 @@
+namespace DeviceHub
+{
+    public class DeviceInfo
+    {
+        public string DeviceId { get; set; }
+    }
+}

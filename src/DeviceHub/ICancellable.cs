@@ -1,0 +1,9 @@
+using System.Threading;
+
+namespace DeviceHub
+{
+    public interface ICancellable
+    {
+        void SetCancellationToken(CancellationToken ct);
+    }
+}

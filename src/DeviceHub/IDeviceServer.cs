@@ -1,0 +1,9 @@
+using System;
+
+namespace DeviceHub
+{
+    public interface IDeviceServer
+    {
+        event EventHandler<MessageEventArgs> MessageEvent;
+    }
+}

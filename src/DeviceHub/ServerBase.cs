@@ -1,0 +1,9 @@
+namespace DeviceHub
+{
+    public abstract class ServerBase
+    {
+        public abstract void Start();
+
+        public abstract void Stop();
+    }
+}
