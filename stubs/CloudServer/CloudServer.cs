@@ -18,7 +18,7 @@ using System.Threading;
 
 namespace CloudServer
 {
-    public class Cloud
+    public class CloudStandIn
     {
         private static readonly string[] ItemKeys = { "id", "mimetype", "modified_datetime", "import_datetime", "taken_datetime" };
 
@@ -34,11 +34,11 @@ namespace CloudServer
 
         public static void Main(string[] args)
         {
-            new Cloud(args.Length > 0 ? args[0] : "http://127.0.0.1:8090/").Start();
+            new CloudStandIn(args.Length > 0 ? args[0] : "http://127.0.0.1:8090/").Start();
             Thread.Sleep(Timeout.Infinite);
         }
 
-        public Cloud(string baseUrl)
+        public CloudStandIn(string baseUrl)
         {
             baseUrl = baseUrl.TrimEnd('/') + "/";
             this.basePath = new Uri(baseUrl).AbsolutePath;
