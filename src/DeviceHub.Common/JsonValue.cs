@@ -22,7 +22,7 @@ namespace DeviceHub.Common
 
         public override string ToString()
         {
-            return this.node == null ? "null" : this.node.ToJsonString();
+            return this.node.ToJsonString();
         }
     }
 }

@@ -261,7 +261,7 @@ namespace DeviceHub.Content
             lock (this.objLock)
             {
                 Entry entry;
-                if (id == null || !this.entries.TryGetValue(id, out entry) || entry.Deleted || entry.Category != category)
+                if (!this.entries.TryGetValue(id, out entry) || entry.Deleted || entry.Category != category)
                 {
                     throw new FileNotFoundException("No such item", id);
                 }
