@@ -38,6 +38,12 @@ namespace DeviceHub.Cloud
 
 		public override void Start()
 		{
+			if (cts.IsCancellationRequested)
+			{
+				cts = new CancellationTokenSource();
+				_ca.SetCancellationToken(cts.Token);
+			}
+
 			IDeviceServer ds = (DeviceServer)Factory.Get("DeviceServer");
 			ds.MessageEvent += CloudAccessServer_MessageEvent;
 		}

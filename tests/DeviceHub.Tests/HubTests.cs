@@ -121,11 +121,23 @@ namespace DeviceHub.Tests
             Invoke(servers[2], "Sync");
             Assert.Single(copy.Browse(ContentCategory.Music, "/all/", 0, int.MaxValue).Items);
             Assert.Empty(DifferenceFiles());
+
+            // started again after a stop, it syncs 30 s later
+            servers[2].Stop();
+            AddFile("Music/three.mp3", 50);
+            servers[2].Start();
+            for (int i = 0; i < 100 && copy.Browse(ContentCategory.Music, "/all/", 0, int.MaxValue).Items.Count == 1; i++)
+            {
+                Thread.Sleep(100);
+            }
+
+            servers[2].Stop();
+            Assert.Equal(2, copy.Browse(ContentCategory.Music, "/all/", 0, int.MaxValue).Items.Count);
             cloud.Stop();
         }
 
         [Fact]
-        public async Task RestartedCloudIsSeenByVerifyAndSyncFetchesANewToken()
+        public async Task RestartedCloudIsSeenByVerifyAndSyncFetchesANewTokenButGivesUpWhenTheCloudIsDown()
         {
             CloudStandIn cloud = StartCloud();
             ServerBase[] servers = Program.Create(this.shared, this.cloudUrl, FreePort());
@@ -143,7 +155,13 @@ namespace DeviceHub.Tests
             await Task.Run(() => Invoke(servers[2], "SyncMetadata", CancellationToken.None)).WaitAsync(TimeSpan.FromSeconds(30));
             IContentProvider copy = ContentProviderFactory.Get(ContentSync.ServerURL, "", DeviceServer.Instance.GetLocalDevice().Info.DeviceId);
             Assert.Single(copy.Browse(ContentCategory.Music, "/all/", 0, int.MaxValue).Items);
+
+            // with the cloud down the sync gives up, and the new item waits for the next one
             cloud.Stop();
+            AddFile("Music/four.mp3", 60);
+            library.PrepareSync(CancellationToken.None);
+            await Assert.ThrowsAsync<TargetInvocationException>(() => Task.Run(() => Invoke(servers[2], "SyncMetadata", CancellationToken.None)).WaitAsync(TimeSpan.FromSeconds(30)));
+            Assert.Single(library.ListItemsBySyncState(ContentCategory.Music, (int)SyncState.NotSynced));
         }
 
         [Fact]
@@ -157,6 +175,9 @@ namespace DeviceHub.Tests
             string id = library.ListItemsBySyncState(ContentCategory.Music, (int)SyncState.NotSynced)
                 .First(i => library.GetContentUrl(ContentCategory.Music, i).EndsWith("one.mp3"));
             servers[0].Start();
+            servers[1].Start();
+            // a cloud access server started again after a stop
+            servers[1].Stop();
             servers[1].Start();
             try
             {

@@ -75,6 +75,11 @@ namespace DeviceHub.Cloud
             {
                 if (this.timer == null)
                 {
+                    if (cts.IsCancellationRequested)
+                    {
+                        cts = new CancellationTokenSource();
+                    }
+
                     Thread.Sleep(FIRST_START_DELAY);
 
                     this.timer = new System.Timers.Timer(SYNC_INTERVAL);
@@ -218,6 +223,7 @@ namespace DeviceHub.Cloud
                             else
                             {
                                 Log(category, result.ToString());
+                                throw new InvalidOperationException(result.ToString());
                             }
                         }
                         catch (OperationCanceledException oce)
@@ -229,6 +235,7 @@ namespace DeviceHub.Cloud
                         {
                             Log(e);
                             RefreshLPSUST();
+                            throw;
                         }
                     }
 
@@ -289,6 +296,7 @@ namespace DeviceHub.Cloud
                             else
                             {
                                 Log(category, result.ToString());
+                                throw new InvalidOperationException(result.ToString());
                             }
                         }
                         catch (OperationCanceledException oce)
@@ -300,6 +308,7 @@ namespace DeviceHub.Cloud
                         {
                             Log(e);
                             RefreshLPSUST();
+                            throw;
                         }
                     }
 
