@@ -595,13 +595,13 @@ namespace DeviceHub.Cloud
 
         private void Verify(CancellationToken ct)
         {
-            IContentProvider localProvider = ContentProviderFactory.Get(ServerURL, lpsust, deviceID);
-            IContentProvider remoteProvider = ContentProviderFactory.Get(null, null, null);
+            IContentProvider remoteProvider = ContentProviderFactory.Get(ServerURL, lpsust, deviceID);
+            IContentProvider localProvider = ContentProviderFactory.Get(null, null, null);
 
             try
             {
                 ClearCloudLog();
-                VerifyMetada(localProvider, remoteProvider, ct);
+                VerifyMetada(remoteProvider, localProvider, ct);
             }
             catch (Exception ex)
             {
@@ -610,7 +610,7 @@ namespace DeviceHub.Cloud
 
             try
             {
-                VerifyThumbnail(localProvider, remoteProvider, ct);
+                VerifyThumbnail(remoteProvider, localProvider, ct);
             }
             catch (Exception ex)
             {
@@ -619,7 +619,7 @@ namespace DeviceHub.Cloud
 
             try
             {
-                VerifyDetail(localProvider, remoteProvider, ct);
+                VerifyDetail(remoteProvider, localProvider, ct);
             }
             catch (Exception ex)
             {
@@ -776,9 +776,9 @@ namespace DeviceHub.Cloud
 
                 if (category == ContentCategory.Music || category == ContentCategory.Video)
                 {
-                    ContentResultSet localRs = remoteProvider.Browse(category, "/", 0, int.MaxValue);
+                    ContentResultSet remoteRs = remoteProvider.Browse(category, "/", 0, int.MaxValue);
 
-                    localRs.Items.ForEach(p =>
+                    remoteRs.Items.ForEach(p =>
                     {
                         ct.ThrowIfCancellationRequested();
                         try
@@ -800,10 +800,10 @@ namespace DeviceHub.Cloud
                 }
                 else if (category == ContentCategory.Photo)
                 {
-                    ContentResultSet localRs = remoteProvider.Browse(category, "/album/", 0, int.MaxValue);
+                    ContentResultSet remoteRs = remoteProvider.Browse(category, "/album/", 0, int.MaxValue);
 
                     // special check for cloud.
-                    localRs.Containers.ForEach(p =>
+                    remoteRs.Containers.ForEach(p =>
                     {
                         ct.ThrowIfCancellationRequested();
 
@@ -867,9 +867,9 @@ namespace DeviceHub.Cloud
                 ContentCategory category = ContentHelper.GetContentCategory(cat);
                 if (category == ContentCategory.Music || category == ContentCategory.Video)
                 {
-                    ContentResultSet localRs = remoteProvider.Browse(category, "/", 0, int.MaxValue);
+                    ContentResultSet remoteRs = remoteProvider.Browse(category, "/", 0, int.MaxValue);
 
-                    localRs.Items.ForEach(p =>
+                    remoteRs.Items.ForEach(p =>
                     {
                         ct.ThrowIfCancellationRequested();
                         try
@@ -893,9 +893,9 @@ namespace DeviceHub.Cloud
                 }
                 else if (category == ContentCategory.Photo)
                 {
-                    ContentResultSet localRs = remoteProvider.Browse(category, "/album/", 0, int.MaxValue);
+                    ContentResultSet remoteRs = remoteProvider.Browse(category, "/album/", 0, int.MaxValue);
 
-                    localRs.Containers.ForEach(p =>
+                    remoteRs.Containers.ForEach(p =>
                     {
                         ct.ThrowIfCancellationRequested();
 
