@@ -346,11 +346,11 @@ namespace DeviceHub.Cloud
 
             JsonArray actionArray = new JsonArray();
             // deleted ids
-            foreach (string diuds in deletedIDs)
+            foreach (string deletedID in deletedIDs)
             {
                 JsonObject jobjDeletedID = new JsonObject();
                 jobjDeletedID["op"] = new JsonValue("delete");
-                jobjDeletedID["id"] = new JsonValue(diuds);
+                jobjDeletedID["id"] = new JsonValue(deletedID);
 
                 actionArray.Add(jobjDeletedID);
             }
@@ -601,7 +601,7 @@ namespace DeviceHub.Cloud
             try
             {
                 ClearCloudLog();
-                VerifyMetada(remoteProvider, localProvider, ct);
+                VerifyMetadata(remoteProvider, localProvider, ct);
             }
             catch (Exception ex)
             {
@@ -627,7 +627,7 @@ namespace DeviceHub.Cloud
             }
         }
 
-        private void VerifyMetada(IContentProvider remoteProvider, IContentProvider localProvider, CancellationToken ct)
+        private void VerifyMetadata(IContentProvider remoteProvider, IContentProvider localProvider, CancellationToken ct)
         {
             Log("Verify metadata started!");
 
@@ -665,8 +665,8 @@ namespace DeviceHub.Cloud
                 {
                     if (path != "/album/")
                     {
-                        string p = path.TrimStart("/album/".ToCharArray()).Trim(@"/".ToCharArray());
-                        path = string.Format("/album/{0}/", p.Substring(p.LastIndexOf('\\') + 1));
+                        string albumPath = path.TrimStart("/album/".ToCharArray()).Trim(@"/".ToCharArray());
+                        path = string.Format("/album/{0}/", albumPath.Substring(albumPath.LastIndexOf('\\') + 1));
                     }
                 }
                 else if (path.Contains("/date/"))
@@ -814,8 +814,8 @@ namespace DeviceHub.Cloud
                             {
                                 if (p.ID != "/album/")
                                 {
-                                    string p1 = p.ID.TrimStart("/album/".ToCharArray()).Trim(@"/".ToCharArray());
-                                    path = string.Format("/album/{0}/", p1.Substring(p1.LastIndexOf('\\') + 1));
+                                    string albumPath = p.ID.TrimStart("/album/".ToCharArray()).Trim(@"/".ToCharArray());
+                                    path = string.Format("/album/{0}/", albumPath.Substring(albumPath.LastIndexOf('\\') + 1));
                                 }
                             }
                             else if (p.ID.Contains("/date/"))
@@ -906,8 +906,8 @@ namespace DeviceHub.Cloud
                             {
                                 if (p.ID != "/album/")
                                 {
-                                    string p1 = p.ID.TrimStart("/album/".ToCharArray()).Trim(@"/".ToCharArray());
-                                    path = string.Format("/album/{0}/", p1.Substring(p1.LastIndexOf('\\') + 1));
+                                    string albumPath = p.ID.TrimStart("/album/".ToCharArray()).Trim(@"/".ToCharArray());
+                                    path = string.Format("/album/{0}/", albumPath.Substring(albumPath.LastIndexOf('\\') + 1));
                                 }
                             }
                             else if (p.ID.Contains("/date/"))
