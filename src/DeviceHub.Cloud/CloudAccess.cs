@@ -39,7 +39,7 @@ namespace DeviceHub.Cloud
 					fsStream.Close();
 				});
 
-				var ret = Http.Req(url, "POST", fsStream,
+				Http.Req(url, "POST", fsStream,
 					offset, size, 15 * 60, null, ContentTypeHelper.Instance().GetType(extension),
 					ct.WaitHandle, Http.ProxyUsage.Auto);
 				fsStream.Close();
@@ -94,7 +94,7 @@ namespace DeviceHub.Cloud
 			string url = string.Format("{0}&ret=104&lpsust={1}", remoteUri, _token);
 			try
 			{
-				var ret = Http.Post(url, null, 900, null, ct.WaitHandle);
+				Http.Post(url, null, 900, null, ct.WaitHandle);
 			}
 			catch(Exception ex)
 			{

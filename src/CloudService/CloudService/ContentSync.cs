@@ -174,7 +174,7 @@ namespace DeviceHub.Cloud
 
                 // get deleted, updated ids
                 List<string> deletedIDs = cl.ListDeletedItems(category);
-                List<string> updateIDs = cl.ListItemsBySyncState(category, 0);
+                List<string> updateIDs = cl.ListItemsBySyncState(category, (int)SyncState.NotSynced);
 
                 Log(category, "Current metadata <{0}> to be deleted, <{1}> to be updated", deletedIDs.Count, updateIDs.Count);
                 int deleteBatchCount = (int)Math.Ceiling((double)deletedIDs.Count / DeletionBatchSize);
@@ -272,8 +272,7 @@ namespace DeviceHub.Cloud
                 {
                     ct.ThrowIfCancellationRequested();
 
-                    List<string> subUpdateIDs = new List<string>();
-                    subUpdateIDs = updateIDs.GetRange(i * ThumbnailBatchSize, Math.Min(ThumbnailBatchSize, updateIDs.Count - i * ThumbnailBatchSize));
+                    List<string> subUpdateIDs = updateIDs.GetRange(i * ThumbnailBatchSize, Math.Min(ThumbnailBatchSize, updateIDs.Count - i * ThumbnailBatchSize));
 
                     bool uploadSucceed = false;
                     JsonResult result = new JsonResult();
@@ -409,7 +408,7 @@ namespace DeviceHub.Cloud
             {
                 JsonObject jobjThumbnail = new JsonObject();
                 jobjThumbnail["op"] = new JsonValue("update");
-                jobjThumbnail["size_kind"] = new JsonValue((long)sizeKind);
+                jobjThumbnail["size_kind"] = new JsonValue(sizeKind);
                 jobjThumbnail["item_id"] = new JsonValue(id);
                 jobjThumbnail["thumbnail"] = new JsonValue(Convert.ToBase64String(cl.GetThumbnail(category, id, sizeKind)));
                 actionArray.Add(jobjThumbnail);
