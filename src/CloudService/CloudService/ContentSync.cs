@@ -170,7 +170,7 @@ namespace DeviceHub.Cloud
                 ct.ThrowIfCancellationRequested();
                 ContentCategory category = ContentHelper.GetContentCategory(cat);
 
-                bool IsReset = GetResetFlag(category);
+                bool isReset = GetResetFlag(category);
 
                 // get deleted, updated ids
                 List<string> deletedIDs = cl.ListDeletedItems(category);
@@ -205,7 +205,7 @@ namespace DeviceHub.Cloud
                             result = UploadMetadata(this.deviceID, category, subDeletedIDs, subUpdateIDs, ct);
                             if (result.Result == 0)
                             {
-                                if (IsReset)
+                                if (isReset)
                                 {
                                     SetResetFlag(category, false);
                                 }
